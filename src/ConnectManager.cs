@@ -106,7 +106,7 @@ namespace Connect.Interop
                     ConnectData.Connect_TargetDescriptor cs = new ConnectData.Connect_TargetDescriptor();
                     // Each element is one marshaled descriptor in size. For example, element 2
                     // sits at base + 2 * SizeOf(descriptor).
-                    IntPtr itr = new IntPtr(((IntPtr)pTargets).ToInt32() + i * Marshal.SizeOf(cs));
+                    IntPtr itr = new IntPtr(((IntPtr)pTargets).ToInt64() + i * Marshal.SizeOf(cs));
                     Marshal.PtrToStructure(itr, (object)cs);
 
                     // Targets are classified only by this exact bridge name. Any other name counts
