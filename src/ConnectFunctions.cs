@@ -81,7 +81,7 @@ namespace Connect.Interop
         [DllImport("ConnectGW.dll", EntryPoint = "ConnectGW_InstallPackage", CallingConvention = CallingConvention.Cdecl)]
         public static extern int InstallPackage(
             uint targetHandle,
-            string packagePath,
+            [MarshalAs(UnmanagedType.LPWStr)] string packagePath,
             int volumeId,
             string collection,
             Connect_ProgressCallbackMsg progressCallback,
@@ -105,8 +105,8 @@ namespace Connect.Interop
         [DllImport("ConnectGW.dll", EntryPoint = "ConnectGW_CopyFileFromTarget", CallingConvention = CallingConvention.Cdecl)]
         public static extern int CopyFileFromTarget(
             uint dwTargetHandle,
-            [MarshalAs(UnmanagedType.LPWStr)] string cpszTargetPath,
-            [MarshalAs(UnmanagedType.LPStr)] string cpwzLocalPath,
+            [MarshalAs(UnmanagedType.LPStr)] string cpszTargetPath,
+            [MarshalAs(UnmanagedType.LPWStr)] string cpwzLocalPath,
             bool bOverwrite,
             IntPtr pfn,
             IntPtr pUser);
@@ -134,7 +134,7 @@ namespace Connect.Interop
             uint dwTargetHandle,
             [MarshalAs(UnmanagedType.LPWStr)] string wszPackagePath,
             int nVolumeId,
-            [MarshalAs(UnmanagedType.LPWStr)] string cpszCollection,
+            [MarshalAs(UnmanagedType.LPStr)] string cpszCollection,
             IntPtr pfn,
             IntPtr pUser);
 

@@ -222,50 +222,56 @@ static int copy_file(const char *from, const char *to, int overwrite)
     return hr;
 }
 
-/* The three copies take the source as UTF-16 and the destination as UTF-8, as declared. */
-static int copy_call(uint32_t targetHandle, const uint16_t *source, int sourceOnTarget, const char *destination, int destinationOnTarget, int overwrite)
+/* The copies take each path on the target as UTF-8 and each local path as UTF-16, as their names say. */
+static int copy_call(uint32_t targetHandle, const char *source, int sourceOnTarget, const char *destination, int destinationOnTarget, int overwrite)
 {
     const char *id = target_of_handle(targetHandle);
     char from[4096], to[4096];
     if (!id) return CGW_BAD_HANDLE;
     if (!source || !destination) return CGW_BAD_ARGUMENT;
-    char *source8 = utf8(source);
-    if (sourceOnTarget) target_path(id, source8, from, sizeof from);
-    else snprintf(from, sizeof from, "%s", source8);
+    if (sourceOnTarget) target_path(id, source, from, sizeof from);
+    else snprintf(from, sizeof from, "%s", source);
     if (destinationOnTarget) target_path(id, destination, to, sizeof to);
     else snprintf(to, sizeof to, "%s", destination);
-    free(source8);
     return copy_file(from, to, overwrite);
 }
 
 int ConnectGW_CopyFileToTarget(uint32_t targetHandle, const uint16_t *localPath, const char *targetPath, int overwrite, void *pfn, void *user)
 {
-    return copy_call(targetHandle, localPath, 0, targetPath, 1, overwrite);
+    char *local = utf8(localPath);
+    int hr = copy_call(targetHandle, local, 0, targetPath, 1, overwrite);
+    free(local);
+    return hr;
 }
 
-int ConnectGW_CopyFileFromTarget(uint32_t targetHandle, const uint16_t *targetPath, const char *localPath, int overwrite, void *pfn, void *user)
+int ConnectGW_CopyFileFromTarget(uint32_t targetHandle, const char *targetPath, const uint16_t *localPath, int overwrite, void *pfn, void *user)
 {
-    return copy_call(targetHandle, targetPath, 1, localPath, 0, overwrite);
+    char *local = utf8(localPath);
+    int hr = copy_call(targetHandle, targetPath, 1, local, 0, overwrite);
+    free(local);
+    return hr;
 }
 
 int ConnectGW_CopyFileWithinTarget(uint32_t targetHandle, const uint16_t *targetPath1, const char *targetPath2, int overwrite, void *pfn, void *user)
 {
-    return copy_call(targetHandle, targetPath1, 1, targetPath2, 1, overwrite);
+    char *path1 = utf8(targetPath1);
+    int hr = copy_call(targetHandle, path1, 1, targetPath2, 1, overwrite);
+    free(path1);
+    return hr;
 }
 
 /* The package lands in <home>/<targetId>/volume<volumeId>/<collection>/. */
-int ConnectGW_InstallPackage(uint32_t targetHandle, const uint16_t *packagePath, int volumeId, const uint16_t *collection, void *pfn, void *user)
+int ConnectGW_InstallPackage(uint32_t targetHandle, const uint16_t *packagePath, int volumeId, const char *collection, void *pfn, void *user)
 {
     const char *id = target_of_handle(targetHandle);
     char relative[4096], to[4096];
     if (!id) return CGW_BAD_HANDLE;
     if (!packagePath || volumeId < 0 || volumeId > 2) return CGW_BAD_ARGUMENT;
-    char *package = utf8(packagePath), *collection8 = utf8(collection), *name = strrchr(package, '/');
-    snprintf(relative, sizeof relative, "volume%d/%s/%s", volumeId, collection8 ? collection8 : "", name ? name + 1 : package);
+    char *package = utf8(packagePath), *name = strrchr(package, '/');
+    snprintf(relative, sizeof relative, "volume%d/%s/%s", volumeId, collection ? collection : "", name ? name + 1 : package);
     target_path(id, relative, to, sizeof to);
     int hr = copy_file(package, to, 1);
     free(package);
-    free(collection8);
     return hr;
 }
 
