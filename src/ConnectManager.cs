@@ -120,6 +120,7 @@ namespace Connect.Interop
                         targetList.Add(new ConnectTarget(cs.bridgeId, cs.bridgeFriendlyName, cs.targetId, cs.targetFriendlyName));
                     }
                 }
+                ConnectFunctions.ReleaseMemory(pTargets);
             }
 
             return targetList.ToArray();

@@ -89,12 +89,12 @@ static int read_targets(void)
     return CGW_OK;
 }
 
-/* The descriptor array stays valid until the next call or Terminate. */
+/* The caller releases the descriptor array with ReleaseMemory; its strings stay valid until the next call or Terminate. */
 int ConnectGW_ListAvailableTargets(TargetDescriptor **targetList, int *count)
 {
     int hr = read_targets();
     if (hr != CGW_OK) return hr;
-    *targetList = list;
+    *targetList = memcpy(malloc(listCount * sizeof *list + 1), list, listCount * sizeof *list);
     *count = listCount;
     return CGW_OK;
 }
