@@ -94,7 +94,7 @@ int ConnectGW_ListAvailableTargets(TargetDescriptor **targetList, int *count)
 {
     int hr = read_targets();
     if (hr != CGW_OK) return hr;
-    *targetList = memcpy(malloc(listCount * sizeof *list + 1), list, listCount * sizeof *list);
+    *targetList = listCount ? memcpy(malloc(listCount * sizeof *list), list, listCount * sizeof *list) : NULL;
     *count = listCount;
     return CGW_OK;
 }
