@@ -15,8 +15,8 @@ namespace Connect.Interop
             Connect_TEPEnabled,
             Connect_TEPNone,
             Connect_TEPSuspended,
-            Connect_TEPUnsupported = unchecked((int) 0x70000000),
-            _PLACEHOLDER_TEPStatus = unchecked((int) 0x7fffffff)
+            Connect_TEPUnsupported = 0x70000000,
+            _PLACEHOLDER_TEPStatus = 0x7fffffff
         };
 
         [Serializable]
@@ -24,8 +24,8 @@ namespace Connect.Interop
         {
             Connect_GTESEnabled,
             Connect_GTESNone,
-            Connect_GTESUnsupported = unchecked((int) 0x70000000),
-            _PLACEHOLDER_GTESStatus = unchecked((int) 0x7fffffff)
+            Connect_GTESUnsupported = 0x70000000,
+            _PLACEHOLDER_GTESStatus = 0x7fffffff
         };
 
         /// <summary>

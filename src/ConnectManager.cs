@@ -106,8 +106,8 @@ namespace Connect.Interop
                     ConnectData.Connect_TargetDescriptor cs = new ConnectData.Connect_TargetDescriptor();
                     // Each element is one marshaled descriptor in size. For example, element 2
                     // sits at base + 2 * SizeOf(descriptor).
-                    IntPtr itr = new IntPtr(((IntPtr)pTargets).ToInt64() + i * Marshal.SizeOf(cs));
-                    Marshal.PtrToStructure(itr, (object)cs);
+                    IntPtr itr = new IntPtr(pTargets.ToInt64() + i * Marshal.SizeOf(cs));
+                    Marshal.PtrToStructure(itr, cs);
 
                     // Targets are classified only by this exact bridge name. Any other name counts
                     // as physical.
