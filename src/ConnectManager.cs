@@ -29,7 +29,7 @@ namespace Connect.Interop
                 // Only the machine-level variable is read. A per-user or process setting of
                 // BREWMP_TOOLSET is ignored.
                 string toolSetDir = Environment.GetEnvironmentVariable("BREWMP_TOOLSET", EnvironmentVariableTarget.Machine);
-                if (toolSetDir != null && !String.IsNullOrEmpty(toolSetDir))
+                if (!String.IsNullOrEmpty(toolSetDir))
                 {
                     toolSetDir = Path.Combine(toolSetDir, @"bin\ConnectGW.dll");
                     // If this load also fails, nothing is reported here. The first gateway call
