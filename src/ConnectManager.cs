@@ -103,21 +103,21 @@ namespace Connect.Interop
             {
                 for (int i = 0; i < targetsCount; i++)
                 {
-                    ConnectData.Connect_TargetDescriptor cs = new ConnectData.Connect_TargetDescriptor();
+                    ConnectData.Connect_TargetDescriptor descriptor = new ConnectData.Connect_TargetDescriptor();
                     // Each element is one marshaled descriptor in size. For example, element 2
                     // sits at base + 2 * SizeOf(descriptor).
-                    IntPtr itr = new IntPtr(pTargets.ToInt64() + i * Marshal.SizeOf(cs));
-                    Marshal.PtrToStructure(itr, cs);
+                    IntPtr itr = new IntPtr(pTargets.ToInt64() + i * Marshal.SizeOf(descriptor));
+                    Marshal.PtrToStructure(itr, descriptor);
 
                     // Targets are classified only by this exact bridge name. Any other name counts
                     // as physical.
-                    if (includeSimulatorTargets && cs.bridgeFriendlyName == "Simulator Device Bridge")
+                    if (includeSimulatorTargets && descriptor.bridgeFriendlyName == "Simulator Device Bridge")
                     {
-                        targetList.Add(new ConnectTarget(cs.bridgeId, cs.bridgeFriendlyName, cs.targetId, cs.targetFriendlyName));
+                        targetList.Add(new ConnectTarget(descriptor.bridgeId, descriptor.bridgeFriendlyName, descriptor.targetId, descriptor.targetFriendlyName));
                     }
-                    else if (includePhysicalTargets && cs.bridgeFriendlyName != "Simulator Device Bridge")
+                    else if (includePhysicalTargets && descriptor.bridgeFriendlyName != "Simulator Device Bridge")
                     {
-                        targetList.Add(new ConnectTarget(cs.bridgeId, cs.bridgeFriendlyName, cs.targetId, cs.targetFriendlyName));
+                        targetList.Add(new ConnectTarget(descriptor.bridgeId, descriptor.bridgeFriendlyName, descriptor.targetId, descriptor.targetFriendlyName));
                     }
                 }
                 ConnectFunctions.ReleaseMemory(pTargets);
