@@ -84,7 +84,7 @@ namespace Connect.Interop
         }
 
         /// <summary>
-        /// Returns avaliable Connect targets.
+        /// Returns available Connect targets.
         /// </summary>
         /// <param name="includeSimulatorTargets">True to include simulator targets.</param>
         /// <param name="includePhysicalTargets">True to include physical targets.</param>

@@ -588,7 +588,7 @@ namespace Connect.Interop
         }
         #endregion
 
-        #region Private Memebrs
+        #region Private Members
         private uint _targetHandle;
         private uint _bridgeId;
         private string _name;
