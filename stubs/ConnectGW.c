@@ -146,7 +146,7 @@ int ConnectGW_GetRemoteOpener(uint32_t targetHandle, void **remoteOpener)
 int ConnectGW_ReleaseRemoteOpener(uint32_t targetHandle, void *remoteOpener)
 {
     intptr_t n = (intptr_t)remoteOpener;
-    if (!target_of_handle(targetHandle) || n < 1 || n > MAX_HANDLES || openerHandle[n - 1] != targetHandle) return CGW_BAD_HANDLE;
+    if (!target_of_opener(remoteOpener) || openerHandle[n - 1] != targetHandle) return CGW_BAD_HANDLE;
     openerHandle[n - 1] = 0;
     return CGW_OK;
 }
